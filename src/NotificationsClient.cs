@@ -252,9 +252,8 @@ namespace AI.Enterprise.Notifications.Client
             };
 
             await SendInternalAsync("UnsubscribeOnNotification", subscription, cancellationToken);
-            // Local state changes only after the server call succeeds. Null ids remove no ids, but
-            // an entry whose id set is already empty, such as one subscribed without ids, is still
-            // dropped.
+            // Local state changes only after the server call succeeds. Null ids drop the whole
+            // entry, as they drop the type on the server.
             _stateKeeper.RemoveSubscription(notificationTypeName, messageIds);
         }
 

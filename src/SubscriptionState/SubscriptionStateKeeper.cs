@@ -2,7 +2,7 @@
  * Holds at most one recorded subscription per notification type name, in a dictionary guarded by
  * Sync. NotificationsClient also locks Sync while copying the entries for a resync. Saving creates
  * an entry for a new name and merges in any ids; removing subtracts ids and deletes the entry once
- * its id set is empty.
+ * its id set is empty, or at once when no ids are given.
  */
 using System;
 using System.Collections.Generic;
@@ -47,8 +47,8 @@ namespace AI.Enterprise.Notifications.Client.SubscriptionState
                 }
                 
                 // For example, an entry holding {a, b} keeps {b} after removing {a}, and is
-                // deleted after a later removal of {b}.
-                if (foundedSubscription.Ids.Count == 0)
+                // deleted after a later removal of {b}; removing without ids deletes it at once.
+                if (messageIds == null || foundedSubscription.Ids.Count == 0)
                 {
                     Subscriptions.Remove(notificationName);
                 }
