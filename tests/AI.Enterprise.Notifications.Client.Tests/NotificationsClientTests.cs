@@ -128,8 +128,7 @@ namespace AI.Enterprise.Notifications.Client.Tests
 
             await client.UnsubscribeOnMessageAsync("news");
             Assert.Empty(Receivers(server, "news", _b));
-            await PostAsync(server, "notifyApi/sync");
-            await WaitUntilAsync(() => client.LastSyncDate != null);
+            await ResyncAsync(server, client);
             Assert.Empty(Receivers(server, "news", _b));
         }
 
@@ -141,9 +140,8 @@ namespace AI.Enterprise.Notifications.Client.Tests
             await client.SubscribeOnMessageAsync<Note>("news", _ => Task.CompletedTask, new[] { _a });
             await client.SubscribeOnMessageAsync<Note>("alerts", _ => Task.CompletedTask);
 
-            await PostAsync(server, "notifyApi/sync");
+            await ResyncAsync(server, client);
 
-            await WaitUntilAsync(() => client.LastSyncDate != null);
             Assert.Equal(new[] { "test-client" }, Receivers(server, "news", _a));
             Assert.Equal(new[] { "test-client" }, Receivers(server, "alerts", _b));
         }
@@ -176,9 +174,8 @@ namespace AI.Enterprise.Notifications.Client.Tests
             await WaitUntilAsync(() => !client.IsConnected);
             await client.ConfigureAsync(BaseOf(second), provider);
             await client.ConnectAsync();
-            await PostAsync(second, "notifyApi/sync");
+            await ResyncAsync(second, client);
 
-            await WaitUntilAsync(() => client.LastSyncDate != null);
             Assert.NotNull(provider.CurrentToken);
             Assert.Empty(Receivers(second, "news", _a));
         }
@@ -196,8 +193,7 @@ namespace AI.Enterprise.Notifications.Client.Tests
             Assert.False(client.IsConnected);
 
             await client.ConnectAsync();
-            await PostAsync(server, "notifyApi/sync");
-            await WaitUntilAsync(() => client.LastSyncDate != null);
+            await ResyncAsync(server, client);
             Assert.Empty(Receivers(server, "news", _a));
         }
 
@@ -233,6 +229,12 @@ namespace AI.Enterprise.Notifications.Client.Tests
         private static async Task PostAsync(WebApplication server, string path)
         {
             (await _http.PostAsync(BaseOf(server) + path, null)).EnsureSuccessStatusCode();
+        }
+
+        private static async Task ResyncAsync(WebApplication server, NotificationsClient client)
+        {
+            await PostAsync(server, "notifyApi/sync");
+            await WaitUntilAsync(() => client.LastSyncDate != null);
         }
 
         private static NotificationsClient Create(string baseAddress, HubTokenProvider provider, bool useJsonFormatter = false,
