@@ -55,7 +55,11 @@ namespace AI.Enterprise.Notifications.Client.Tests
             var uris = new ConcurrentQueue<Uri>();
             var errors = new ConcurrentQueue<Exception>();
             await using var underSvc = Create(BaseOf(server) + "svc/", new HubTokenProvider(BaseOf(server)), factory: Recording(uris),
-                onError: ex => Task.Run(() => errors.Enqueue(ex)));
+                onError: ex =>
+                {
+                    errors.Enqueue(ex);
+                    return Task.CompletedTask;
+                });
             await using var besideSvc = Create(BaseOf(server) + "svc", new HubTokenProvider(BaseOf(server)));
 
             await underSvc.ConnectAsync();
