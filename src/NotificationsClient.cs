@@ -109,7 +109,7 @@ namespace AI.Enterprise.Notifications.Client
             // refreshes, and returns the provider's current token.
             _client = new SignalRClient(_connectParams, async ct =>
             {
-                var cts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCancellation.Token, ct);
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCancellation.Token, ct);
                 await tokenProvider.RefreshTokenAsync(false, cts.Token);
                 return tokenProvider.CurrentToken;
             });
@@ -150,7 +150,11 @@ namespace AI.Enterprise.Notifications.Client
             // old service from being re-sent on the next resync.
             _stateKeeper.DeleteAllSubscriptions();
 
+            var oldTokenProvider = _tokenProvider;
             _tokenProvider = tokenProvider ?? throw new ArgumentNullException(nameof(tokenProvider));
+            // The disconnect handler moves to the new provider, so only it closes this connection.
+            oldTokenProvider.DisposeHandler = null;
+            _tokenProvider.DisposeHandler = () => { return DisconnectAsync(); };
             // Only the address changes; the client id, format, retry count, disconnect handler and
             // message-handler factory carry over, and the interval is rebuilt from its stored
             // seconds value.
@@ -164,7 +168,7 @@ namespace AI.Enterprise.Notifications.Client
             return _client.ConfigureAsync(_connectParams,
                 async ct =>
                 {
-                    var cts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCancellation.Token, ct);
+                    using var cts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCancellation.Token, ct);
                     await tokenProvider.RefreshTokenAsync(false, cts.Token);
                     return tokenProvider.CurrentToken;
                 });
