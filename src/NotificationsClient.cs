@@ -93,9 +93,9 @@ namespace AI.Enterprise.Notifications.Client
             ErrorHandler = connectionErrorHandler;
             // Passed as the disconnect event handler: a disconnect with an error is only logged
             // and is not forwarded to ErrorHandler.
-            void OnDisconnectedHandler(object sender, Exception args)
+            void OnDisconnectedHandler(object sender, Exception exception)
             {
-                _logger.LogError(args, "Notifications client disconnected with error");
+                _logger.LogError(exception, "Notifications client disconnected with error");
             }
 
             _tokenProvider = tokenProvider ?? throw new ArgumentNullException(nameof(tokenProvider));
@@ -282,7 +282,7 @@ namespace AI.Enterprise.Notifications.Client
         /// An unauthorized response triggers the same forced refresh as a "NeedRefreshToken"
         /// request.
         /// </summary>
-        private Task OnUnauthorizedAccessHandlerAsync(SignalRClient arg)
+        private Task OnUnauthorizedAccessHandlerAsync(SignalRClient client)
         {
             return _tokenProvider.RefreshTokenAsync(true, _lifetimeCancellation.Token);
         }
